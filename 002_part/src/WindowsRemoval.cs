@@ -585,7 +585,7 @@ public sealed class WindowsRemoval : RemovalMachine {
     private static void RemoveEmptyLegacyStages(string vendor) {
         string[] directories;
         try { TrustedEntry(vendor); directories = Directory.GetDirectories(vendor,
-            "LANVORO Support Uninstall-*", SearchOption.TopDirectoryOnly); }
+            "KB Support Uninstall-*", SearchOption.TopDirectoryOnly); }
         catch (UnauthorizedAccessException) { return; }
         catch (IOException) { return; }
         foreach (string directory in directories) {

@@ -4,8 +4,6 @@ using System.IO;
 using System.Threading;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class LauncherTests
 {
     private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;

@@ -7,6 +7,9 @@ using System.Security.Cryptography;
 using System.Text;
 using Xunit;
 
+// The tests capture Console.Out, which is one for the whole process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class OfflineSetupTests
 {
     private static readonly string Stubs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs");

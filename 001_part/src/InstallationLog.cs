@@ -117,14 +117,14 @@ internal sealed class InstallationLog
         {
             // An existing reparse point is skipped silently, and the entry is dropped.
             if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) return;
-            stream = new FileStream(path, FileMode.Open, FileSystemRights.WriteData | FileSystemRights.ReadPermissions,
+            stream = new FileStream(path, FileMode.Open, FileSystemRights.WriteData | FileSystemRights.ReadAttributes | FileSystemRights.ReadPermissions,
                 FileShare.Read, 4096, FileOptions.None);
         }
         else
         {
             var security = new FileSecurity();
             security.SetSecurityDescriptorSddlForm(Descriptor(false));
-            stream = new FileStream(path, FileMode.CreateNew, FileSystemRights.WriteData | FileSystemRights.ReadPermissions,
+            stream = new FileStream(path, FileMode.CreateNew, FileSystemRights.WriteData | FileSystemRights.ReadAttributes | FileSystemRights.ReadPermissions,
                 FileShare.Read, 4096, FileOptions.None, security);
         }
         using (stream)

@@ -45,8 +45,8 @@ internal static class OfflinePackage
         {
             rsa.PersistKeyInCsp = false;
             rsa.ImportParameters(new RSAParameters {
-                Modulus = Convert.FromBase64String("qsRURbnmHoFN8fSqOLk6sr5Fpq1/Etwe8bvjTHMAJ0lUoCbiy3sksasTprDdRc9tG6Y+UFr5o4A1oLFp92HDsRDK8LtzVUCxD793Ko75vFP1crMiedcgi+XGpBdvqwAj//fYO/Hno236v//TkgExrSStM0EaasSZLScGSqmSp3GEtf1fd83DRKmNzII/m5tsFYrMXV+iXx4a4RYI9blwXhDZLYPHmK/po9spjXfynZlySNmsZqOFgLQNTrzFv2/xyWUxGjwYn/aaxktzaod+ZVEAywq5o71BAh27oXEUoF2ukLm5IwDhNbMjMoxXQTk6HiVNr+9Od/3dJ4qZwkduGcp9EF58yVMRGXdP/doX9uIbx54nabyZHjn0t75JuFYLVy7CkXsUdoxlo0m87gDjGgZvvHlAx0CxayqFiHvqS4cm+VifbzOFyI6ySxHWFZy/zQhV2mxYGr5BFHUgEnqLoddG6+RaGQ4XM1ji5TdCJ91zwy9akxbB6zcfth3kwOAn"),
-                Exponent = Convert.FromBase64String("AQAB")
+                Modulus = Convert.FromBase64String(OfflineTrust.Modulus),
+                Exponent = Convert.FromBase64String(OfflineTrust.Exponent)
             });
             if (!rsa.VerifyData(signed, CryptoConfig.MapNameToOID("SHA256"), signature))
                 throw new InvalidDataException("Offline-Paketsignatur ungueltig");
@@ -56,7 +56,7 @@ internal static class OfflinePackage
         // The key set must match exactly, with no extra or missing fields, and role and release
         // are pinned, so a validly signed manifest of another role or release is refused.
         if (document == null || !expected.SetEquals(document.Keys) || !(document["schema"] is int) ||
-            (int)document["schema"] != 1 || !Equals(document["role"], "customer") || Number(document["release"]) != 20261127025655L)
+            (int)document["schema"] != 1 || !Equals(document["role"], OfflineTrust.Role) || Number(document["release"]) != OfflineTrust.Release)
             throw new InvalidDataException("Falsche Offline-Paketrolle/Version/Schema");
         long size = Number(document["size"]);
         string hash = document["sha256"] as string;

@@ -248,7 +248,7 @@ public sealed class WindowsRemoval : RemovalMachine {
         }
         if (p.Driver)
             driverPackages = Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF"), "oem*.inf")
-                .Where(f => Hash(f) == "4A69F54EEEE65BFD7590F07C5A4DBBD1E43BE8B801F8B679E21FD39F4016B2B0" &&
+                .Where(f => Hash(f) == UninstallIdentity.InfHash &&
                     !p.DriverBefore.Contains(Path.GetFileName(f), StringComparer.OrdinalIgnoreCase)).ToArray();
         if (p.Role == "relay") {
             // When data is kept, the relay data folders are created or verified with the
@@ -473,14 +473,14 @@ public sealed class WindowsRemoval : RemovalMachine {
         }
         if (p.Driver) {
             foreach (string inf in driverPackages)
-                if (File.Exists(inf) && Hash(inf) == "4A69F54EEEE65BFD7590F07C5A4DBBD1E43BE8B801F8B679E21FD39F4016B2B0")
+                if (File.Exists(inf) && Hash(inf) == UninstallIdentity.InfHash)
                     Command("pnputil.exe", "/delete-driver " + Path.GetFileName(inf) + " /uninstall");
             foreach (string name in p.Stores) {
                 StoreName store = name == "Root" ? StoreName.Root : StoreName.TrustedPublisher;
                 using (X509Store x = new X509Store(store, StoreLocation.LocalMachine)) {
                     x.Open(OpenFlags.ReadWrite);
                     X509Certificate2Collection found = x.Certificates.Find(X509FindType.FindByThumbprint,
-                        "CF52041AB59D657F2603F1768892844BCC31514F", false);
+                        UninstallIdentity.Thumbprint, false);
                     // Only certificates with the product thumbprint are removed, and only from the
                     // stores recorded in the journal.
                     foreach (X509Certificate2 candidate in found) x.Remove(candidate);

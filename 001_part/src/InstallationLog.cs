@@ -170,8 +170,7 @@ internal sealed class InstallationLog
             // Only names made of exactly the given number of ASCII digits count, for example year
             // "2024" or month "03".
             if (name.Length != length) continue;
-            char[] chars = name.ToCharArray();
-            if (Array.TrueForAll(chars, c => c >= '0' && c <= '9')) yield return path;
+            if (Array.TrueForAll(name.ToCharArray(), c => c >= '0' && c <= '9')) yield return path;
         }
     }
 

@@ -41,7 +41,7 @@ internal static class OfflinePackage
         byte[] signed = new byte[context.Length + raw.Length];
         Buffer.BlockCopy(context, 0, signed, 0, context.Length);
         Buffer.BlockCopy(raw, 0, signed, context.Length, raw.Length);
-        using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(new CspParameters(24) { }))
+        using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(new CspParameters(24)))
         {
             rsa.PersistKeyInCsp = false;
             rsa.ImportParameters(new RSAParameters {
@@ -263,7 +263,7 @@ internal static class OfflinePackage
                        FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan))
             {
                 Console.WriteLine("Installationspaket prüfen ...");
-                System.Diagnostics.Stopwatch watch = Stopwatch.StartNew();
+                Stopwatch watch = Stopwatch.StartNew();
                 Dictionary<string, object> manifest = Verify(package, raw, signature);
                 log.Write("package_verified", "Signatur und SHA-256 geprüft.", watch.ElapsedMilliseconds);
                 Console.WriteLine("Programmdateien entpacken ...");

@@ -122,7 +122,7 @@ public sealed class WindowsRemoval : RemovalMachine {
         RawSecurityDescriptor descriptor = new RawSecurityDescriptor(security.GetSecurityDescriptorBinaryForm(), 0);
         if (descriptor.DiscretionaryAcl == null) throw new IOException("Fehlende Zugriffsliste: " + p);
         foreach (GenericAce ace in descriptor.DiscretionaryAcl)
-            if ((byte)ace.AceType != 0 && ace.AceType != AceType.AccessDenied)
+            if (ace.AceType != AceType.AccessAllowed && ace.AceType != AceType.AccessDenied)
                 throw new IOException("Unbekannter ACL-Typ: " + p);
         string owner = security.GetOwner(typeof(SecurityIdentifier)).Value;
         // Only LocalSystem (S-1-5-18) or the Administrators group (S-1-5-32-544) may own the
@@ -602,8 +602,8 @@ public sealed class WindowsRemoval : RemovalMachine {
     public static HashSet<string> CollectInventory(string folder, IEnumerable<string> files) {
         Guard(folder);
         HashSet<string> result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (string input in files) {
-            string file = input, fullFile = Full(file);
+        foreach (string file in files) {
+            string fullFile = Full(file);
             if (!fullFile.StartsWith(Full(folder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Dateiliste verlässt Produktordner");
             result.Add(Child(folder, fullFile.Substring(Full(folder).Length + 1)));

@@ -36,10 +36,10 @@ internal sealed class InstallationLog
     {
         // The owner must be SYSTEM, Administrators or the configured owner SID, and a DACL must be
         // present, otherwise access is refused.
-        var rules = new RawSecurityDescriptor(security.GetSecurityDescriptorBinaryForm(), 0);
-        if (rules.Owner == null || !Trusted(rules.Owner.Value) || rules.DiscretionaryAcl == null)
+        var descriptor = new RawSecurityDescriptor(security.GetSecurityDescriptorBinaryForm(), 0);
+        if (descriptor.Owner == null || !Trusted(descriptor.Owner.Value) || descriptor.DiscretionaryAcl == null)
             throw new UnauthorizedAccessException();
-        foreach (GenericAce raw in rules.DiscretionaryAcl)
+        foreach (GenericAce raw in descriptor.DiscretionaryAcl)
         {
             var ace = raw as CommonAce;
             // Only plain allow and deny entries are accepted; callback, object and other ACE kinds
@@ -71,9 +71,9 @@ internal sealed class InstallationLog
     {
         if (create && !Directory.Exists(path))
         {
-            var s = new DirectorySecurity();
-            s.SetSecurityDescriptorSddlForm(Descriptor(true));
-            Directory.CreateDirectory(path, s);
+            var security = new DirectorySecurity();
+            security.SetSecurityDescriptorSddlForm(Descriptor(true));
+            Directory.CreateDirectory(path, security);
         }
         // The flags open the directory itself without following a reparse point, so the attribute
         // check below sees the link rather than its target.
@@ -185,8 +185,8 @@ internal sealed class InstallationLog
                 if (!Path.IsPathRooted(commonData)) return;
                 // Every ancestor up to the drive root is checked, so a redirected segment anywhere
                 // in the path stops logging.
-                for (string old = commonData; old != null; old = Path.GetDirectoryName(old))
-                    if ((File.GetAttributes(old) & FileAttributes.ReparsePoint) != 0) return;
+                for (string ancestor = commonData; ancestor != null; ancestor = Path.GetDirectoryName(ancestor))
+                    if ((File.GetAttributes(ancestor) & FileAttributes.ReparsePoint) != 0) return;
                 var values = new Dictionary<string, object> {
                     { "time", now.ToString("yyyy-MM-dd HH:mm:ss 'UTC'", CultureInfo.InvariantCulture) },
                     { "session", session }, { "role", OfflineTrust.Role }, { "release", OfflineTrust.Release },

@@ -143,7 +143,7 @@ internal static class UninstallAcl {
             if ((info.Attributes & 0x10) != 0) foreach (string child in System.IO.Directory.GetFileSystemEntries(path)) Visit(child, owner, dacl);
         }
     }
-    private struct Info { public uint Attributes; public System.Runtime.InteropServices.ComTypes.FILETIME C,A,W; public uint Volume,High,Low,Links,IHigh,ILow; }
+    private struct Info { public uint Attributes; public System.Runtime.InteropServices.ComTypes.FILETIME Creation, Access, Write; public uint Volume, SizeHigh, SizeLow, Links, IndexHigh, IndexLow; }
     [StructLayout(LayoutKind.Sequential)] private struct Luid { public uint Low; public int High; }
     [StructLayout(LayoutKind.Sequential)] private struct Privilege { public uint Count; public Luid Id; public uint Attributes; }
 }

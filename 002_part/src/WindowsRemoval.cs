@@ -32,9 +32,9 @@ public sealed class WindowsRemoval : RemovalMachine {
 
     public WindowsRemoval(string role, Action<string> detail) {
         this.detail = detail;
-        string vendor = role == "relay" ? "Relay" : role == "customer" ? "Kunde" : "Techniker";
+        string edition = role == "relay" ? "Relay" : role == "customer" ? "Kunde" : "Techniker";
         this.root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-            "Calrinex Elvotro", "LANVORO Support " + vendor);
+            "Calrinex Elvotro", "LANVORO Support " + edition);
         this.helper = Path.Combine(Path.GetDirectoryName(root), "LANVORO Support Updater");
         this.data = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         this.service = role == "relay" ? "KBSupportRelay" : "KBSupportService";
@@ -286,24 +286,24 @@ public sealed class WindowsRemoval : RemovalMachine {
         if (!File.Exists(inventory))
             throw new IOException("Geprüfte Programmdateiliste fehlt; aktuellen Installer zur Reparatur verwenden.");
         Dictionary<string, object> all = RemovalPlan.Read(inventory);
-        foreach (string r in all.Keys) productFiles.Add(Child(root, r));
-        foreach (string r in new[] { "installer/program-files.json", "installer/installation-state.json",
+        foreach (string relative in all.Keys) productFiles.Add(Child(root, relative));
+        foreach (string relative in new[] { "installer/program-files.json", "installer/installation-state.json",
             "Deinstallieren.exe", "certificates/relay.crt", "certificates/relay.key" })
-            productFiles.Add(Child(root, r));
+            productFiles.Add(Child(root, relative));
         // CollectInventory rejects any file that is neither listed nor a matching Python cache
         // file, so the product folder is never deleted with foreign content inside.
         HashSet<string> full = CollectInventory(root, productFiles);
         productFiles.Clear(); productFiles.AddRange(full);
         if (Directory.Exists(helper)) {
-            string hinventory = Path.Combine(helper, "owned-files.json");
+            string helperInventory = Path.Combine(helper, "owned-files.json");
             // The helper list is only read here; its entries are resolved through Child, which
             // throws on any entry that leaves the helper folder.
-            string[] r = new JavaScriptSerializer().Deserialize<string[]>(File.ReadAllText(hinventory));
-            HashSet<string> h = new HashSet<string>(r.Select(f => Child(helper, f)), StringComparer.OrdinalIgnoreCase);
-            h.Add(hinventory);
+            string[] owned = new JavaScriptSerializer().Deserialize<string[]>(File.ReadAllText(helperInventory));
+            HashSet<string> helperFiles = new HashSet<string>(owned.Select(f => Child(helper, f)), StringComparer.OrdinalIgnoreCase);
+            helperFiles.Add(helperInventory);
             // The result is discarded. The call only proves that the helper folder holds nothing
             // beyond its list before RemoveProgram deletes it recursively.
-            CollectInventory(helper, h);
+            CollectInventory(helper, helperFiles);
         }
     }
 

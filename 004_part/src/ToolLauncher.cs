@@ -41,15 +41,15 @@ internal class ToolLauncher
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             // TrimEnd drops the trailing separator that BaseDirectory normally ends with; without
             // it GetParent would return the launcher's own folder instead of its parent.
-            string toolRoot = Directory.GetParent(baseDir.TrimEnd(Path.DirectorySeparatorChar)).FullName;
-            string scriptPath = Path.Combine(toolRoot, "KBSupport.exe");
+            string appRoot = Directory.GetParent(baseDir.TrimEnd(Path.DirectorySeparatorChar)).FullName;
+            string launcherPath = Path.Combine(appRoot, "KBSupport.exe");
 
             ProcessStartInfo startInfo = new ProcessStartInfo();
-            startInfo.FileName = scriptPath;
+            startInfo.FileName = launcherPath;
             startInfo.Arguments = action;
-            startInfo.WorkingDirectory = toolRoot;
+            startInfo.WorkingDirectory = appRoot;
             // With UseShellExecute off, FileName must be a full path to an executable, which
-            // scriptPath is.
+            // launcherPath is.
             startInfo.UseShellExecute = false;
 
             Process.Start(startInfo);

@@ -56,7 +56,7 @@ public class OfflineSetupTests
         List<string> files;
         using (FileStream stream = File.OpenRead(package)) files = OfflinePackage.Extract(stream, payload);
         LauncherTests.Run("chmod", "+x \"" + Path.Combine(payload, "runtime", "python.exe") + "\"");
-        var manifest = new Dictionary<string, object> { { "role", "customer" }, { "release", 20261127025655L } };
+        var manifest = new Dictionary<string, object> { { "role", OfflineTrust.Role }, { "release", OfflineTrust.Release } };
         InstallationLog log = new InstallationLog(folder, "S-1-5-32-544");
         int code;
 
